@@ -129,7 +129,9 @@ namespace MonsterDisguise
                 return;
             }
 
-            if (activeItem == null)
+            // "is null" rather than "== null": a destroyed item still holds the disguise, so
+            // TickActive ends it instead of a new one starting over it.
+            if (activeItem is null)
             {
                 // A new disguise starts only from an item that is both toggled on and held by the
                 // local player.
@@ -420,7 +422,8 @@ namespace MonsterDisguise
 
         private void EndDisguise()
         {
-            if (activeItem == null)
+            // A destroyed item still has its disguise to end.
+            if (activeItem is null)
             {
                 return;
             }
@@ -496,7 +499,8 @@ namespace MonsterDisguise
             Vector3 position = body != null ? body.position : Vector3.zero;
             foreach (Enemy enemy in UnityEngine.Object.FindObjectsOfType<Enemy>())
             {
-                if (enemy == null)
+                // A puppet's enemy script is switched off, and a puppet is no live enemy.
+                if (enemy == null || !enemy.enabled)
                 {
                     continue;
                 }
