@@ -208,10 +208,12 @@ namespace GameHost
 
         public static void Frame() => EngineLoop.Step(FrameTime);
 
-        public static void Run(float seconds)
+        // Frames for that long; `beforeEach` runs before each of them.
+        public static void Run(float seconds, Action beforeEach = null)
         {
             for (int i = (int)Math.Round(seconds / FrameTime); i > 0; i--)
             {
+                beforeEach?.Invoke();
                 Frame();
             }
         }
@@ -227,11 +229,7 @@ namespace GameHost
         {
             Rigidbody rigidbody = Body.GetComponent<Rigidbody>();
             rigidbody.velocity = velocity;
-            for (int i = (int)Math.Round(seconds / FrameTime); i > 0; i--)
-            {
-                MoveBody(Body.transform.position + velocity * FrameTime);
-                Frame();
-            }
+            Run(seconds, () => MoveBody(Body.transform.position + velocity * FrameTime));
             rigidbody.velocity = Vector3.zero;
         }
 
