@@ -247,21 +247,27 @@ namespace UnityEngine
             }
         }
 
+        // OnDisable reaches the whole tree once, from its top, before the tree is dropped.
         internal void DestroyTree()
         {
             if (activeInHierarchy)
             {
                 EngineLoop.Visit(this, false);
             }
-            foreach (Transform child in transform.children.ToArray())
+            transform.Attach(null);
+            Drop();
+        }
+
+        private void Drop()
+        {
+            foreach (Transform child in transform.children)
             {
-                child.gameObject.DestroyTree();
+                child.gameObject.Drop();
             }
             foreach (Component component in components)
             {
                 component.destroyed = true;
             }
-            transform.Attach(null);
             destroyed = true;
             all.Remove(this);
         }
