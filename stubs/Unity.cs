@@ -362,6 +362,7 @@ namespace UnityEngine
     public static class EngineLoop
     {
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
 
         public static void Step(float deltaTime)
         {
@@ -370,7 +371,7 @@ namespace UnityEngine
             foreach (string message in new[] { "FixedUpdate", "Update" })
             {
                 List<MonoBehaviour> running = Object.FindObjectsOfType<MonoBehaviour>()
-                    .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrderAttribute>()?.order ?? 0).ToList();
+                    .OrderBy(b => Order(b.GetType())).ToList();
                 foreach (MonoBehaviour behaviour in running)
                 {
                     if (!behaviour.destroyed && behaviour.enabled && behaviour.gameObject.activeInHierarchy)
@@ -379,6 +380,15 @@ namespace UnityEngine
                     }
                 }
             }
+        }
+
+        private static int Order(Type type)
+        {
+            if (!orders.TryGetValue(type, out int order))
+            {
+                order = orders[type] = type.GetCustomAttribute<DefaultExecutionOrderAttribute>()?.order ?? 0;
+            }
+            return order;
         }
 
         // Destroys every root object that DontDestroyOnLoad did not keep, as loading a scene does.
