@@ -317,10 +317,14 @@ namespace MonsterDisguise
             // the player grabs.
             HideBeam();
 
-            // Host only: the battery drains while the disguise lasts and ends it when empty.
-            if (!SemiFunc.IsMasterClientOrSingleplayer())
+            // The battery drains while the disguise lasts and ends it when empty. The host drains at
+            // its configured rate; a client drains at the rate the master last sent, or at its own
+            // until one arrives.
+            float rate = ConfigSettings.DrainPerSecond.Value;
+            if (!SemiFunc.IsMasterClientOrSingleplayer() && DisguiseNetworking.Instance != null
+                && DisguiseNetworking.Instance.MasterDrainPerSecond > 0f)
             {
-                return;
+                rate = DisguiseNetworking.Instance.MasterDrainPerSecond;
             }
 
             ItemBattery battery = activeItem.GetComponent<ItemBattery>();
@@ -329,9 +333,9 @@ namespace MonsterDisguise
                 return;
             }
 
-            // Drain is called every frame with the configured rate, and the battery ends the
-            // disguise once it reaches zero.
-            battery.Drain(ConfigSettings.DrainPerSecond.Value);
+            // Drain is called every frame with that rate, and the battery ends the disguise once
+            // it reaches zero.
+            battery.Drain(rate);
             if (battery.batteryLife <= 0f)
             {
                 // The toggle is switched off before EndDisguise, so the next Update does not find

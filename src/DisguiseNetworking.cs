@@ -27,6 +27,11 @@ namespace MonsterDisguise
         private float nextConfigBroadcast;
         private const float ConfigBroadcastInterval = 10f;
 
+        /// <summary>
+        /// The drain rate per second that the master last sent; 0 until one arrives.
+        /// </summary>
+        public float MasterDrainPerSecond { get; private set; }
+
         private void Awake() { Instance = this; }
         /// <summary>
         /// Stops Photon from calling back into a disabled component.
@@ -100,7 +105,13 @@ namespace MonsterDisguise
         public void OnEvent(EventData photonEvent)
         {
             if (photonEvent == null) return;
-            // ConfigEvent reaches this callback too, but only StateEvent is handled here.
+            // ConfigEvent carries the master's drain rate, at which a client's own disguise drains.
+            if (photonEvent.Code == ConfigEvent)
+            {
+                var config = photonEvent.CustomData as int[];
+                if (config != null && config.Length >= 1) MasterDrainPerSecond = config[0] / 100f;
+                return;
+            }
             if (photonEvent.Code == StateEvent)
             {
                 var data = photonEvent.CustomData as int[];

@@ -52,16 +52,18 @@ namespace MonsterDisguise.Tests
         }
 
         [Fact]
-        public void AClientNeitherDrainsNorCharges()
+        public void AClientDrainsItsDisguiseAtTheMastersRateButDoesNotCharge()
         {
             PhotonNetwork.JoinRoom(2, 1);
             Host.EnterLevel("Duck");
             ItemAttributes worn = SwitchOn("Duck"), charging = Host.GiveItem("Item Disguise Spider");
             Battery(charging).batteryLife = 50f;
             Host.PlaceInCharger(charging);
+            // The master sends its drain rate in hundredths: 10 per second.
+            Host.Receive(1, 82, new[] { 1000 });
             Host.Run(2f);
             Assert.True(Disguise.IsDisguised);
-            Assert.Equal(100f, Battery(worn).batteryLife);
+            Assert.Equal(80f, Battery(worn).batteryLife, 1);
             Assert.Equal(50f, Battery(charging).batteryLife);
         }
     }
