@@ -164,8 +164,9 @@ namespace MonsterDisguise
             }
 
             // The clone is made from the base prefab, so it inherits all its components, including
-            // the toggle.
-            var go = UnityEngine.Object.Instantiate(baseAttr.gameObject);
+            // the toggle; it is made under the inactive depot, so it never runs while stored.
+            EnsureDepot();
+            var go = UnityEngine.Object.Instantiate(baseAttr.gameObject, depot.transform);
             go.name = key;
             UnityEngine.Object.DontDestroyOnLoad(go);
 
@@ -193,7 +194,6 @@ namespace MonsterDisguise
             if (toggle == null) toggle = go.AddComponent<ItemToggle>();
             GameAccess.SetField(toggle, "disabled", false);
             toggle.toggleState = false;
-            EnsureDepot();
             // worldPositionStays is false, so the clone keeps its local transform under the
             // inactive depot.
             go.transform.SetParent(depot.transform, false);

@@ -37,12 +37,15 @@ namespace UnityEngine
 
         public override string ToString() => name;
 
-        public static T Instantiate<T>(T original) where T : Object
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
+
+        // A GameObject is copied under `parent`, keeping its local transform.
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             Dictionary<Object, Object> copies = new Dictionary<Object, Object>();
             if (original is GameObject source)
             {
-                GameObject copy = CopyTree(source, null, copies);
+                GameObject copy = CopyTree(source, parent, copies);
                 copy.name = source.name + "(Clone)";
                 // Fields are copied once every copy exists, so references inside the tree point at
                 // the copies.
