@@ -223,7 +223,7 @@ namespace MonsterDisguise
 
         private static ItemAttributes PickBase(StatsManager stats)
         {
-            ItemAttributes noBattery = null;
+            ItemAttributes lastWithBattery = null;
             ItemAttributes anyToggle = null;
             var candidates = new Dictionary<string, ItemAttributes>();
             foreach (var it in stats.itemDictionary.Values)
@@ -243,9 +243,9 @@ namespace MonsterDisguise
                 if (hasToggle && hasBattery)
                 {
                     candidates[go.name] = attr;
-                    // Despite its name, this holds the last toggle+battery candidate seen and is
-                    // used when no preferred name matches.
-                    noBattery = attr;
+                    // The last toggle+battery candidate seen is used when no preferred name
+                    // matches.
+                    lastWithBattery = attr;
                 }
                 else if (anyToggle == null)
                 {
@@ -259,7 +259,7 @@ namespace MonsterDisguise
                     if (kv.Key.Contains(p)) return kv.Value;
             // A toggle+battery item comes before a toggle-only item; null means no toggle item
             // exists yet and RegisterAll retries.
-            return noBattery ?? anyToggle;
+            return lastWithBattery ?? anyToggle;
         }
 
         /// <summary>Retrouve le prefab réel d'un item (propriété Prefab, sinon chargement par ResourcePath) pour le cloner.</summary>
