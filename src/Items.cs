@@ -276,8 +276,7 @@ namespace MonsterDisguise
                 var go = refType.GetProperty("Prefab", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(prefabRef) as GameObject;
                 if (go != null) return go;
                 // 2) sinon chargement par la ressource d'origine
-                var rp = refType.GetProperty("ResourcePath", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(prefabRef);
-                string path = rp as string;
+                string path = refType.GetProperty("ResourcePath", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(prefabRef) as string;
                 return string.IsNullOrEmpty(path) ? null : Resources.Load<GameObject>(path);
             }
             catch (Exception) { return null; }
