@@ -107,10 +107,10 @@ namespace MonsterDisguise
             // Null and empty both give "", so they compare equal to each other after
             // normalisation.
             if (string.IsNullOrEmpty(s)) return "";
-            var sb = new System.Collections.Generic.List<char>(s.Length);
+            var chars = new List<char>(s.Length);
             foreach (var ch in s.ToLowerInvariant())
-                if ((ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9')) sb.Add(ch);
-            return new string(sb.ToArray());
+                if ((ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9')) chars.Add(ch);
+            return new string(chars.ToArray());
         }
 
         public static void RegisterAll()
