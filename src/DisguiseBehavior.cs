@@ -781,11 +781,11 @@ namespace MonsterDisguise
         // Per puppet: the yaw that turns its model to face where the player looks.
         private float puppetYawOffset;
 
-        private const float DriftFreeze = 0.05f;
+        private const float DistanceTolerance = 0.05f;
 
         // A "key=degrees;key=degrees" override from the config wins. Otherwise the offset of the
         // model's horizontal bounds centre from the puppet root gives the facing, rounded to 90 degrees;
-        // a centre closer than DriftFreeze gives 0.
+        // a centre closer than DistanceTolerance gives 0.
         private static float ResolveYawOffset(string setupName, GameObject puppetRoot)
         {
             string spec = ConfigSettings.ModelYawOverrides.Value;
@@ -840,10 +840,10 @@ namespace MonsterDisguise
                 {
                     // The bounds centre is taken in puppet-local space with height dropped. For
                     // example, a centre at local (0.4, 1, 0) gives +90 degrees, and one at (0.02,
-                    // 1, 0.03) is under DriftFreeze and gives 0.
+                    // 1, 0.03) is under DistanceTolerance and gives 0.
                     Vector3 centre = puppetRoot.transform.InverseTransformPoint(bounds.center);
                     centre.y = 0f;
-                    if (centre.magnitude >= DriftFreeze)
+                    if (centre.magnitude >= DistanceTolerance)
                     {
                         yaw = Mathf.Round(Vector3.SignedAngle(Vector3.forward, centre.normalized, Vector3.up) / 90f) * 90f;
                     }
@@ -978,9 +978,9 @@ namespace MonsterDisguise
             Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
             foreach (RaycastHit hit in hits)
             {
-                // Hits more than DriftFreeze above the starting point are skipped, so ceilings and
-                // overhead parts within the ray are never taken as the floor.
-                if (hit.collider == null || hit.point.y > from.y + DriftFreeze)
+                // Hits more than DistanceTolerance above the starting point are skipped, so
+                // ceilings and overhead parts within the ray are never taken as the floor.
+                if (hit.collider == null || hit.point.y > from.y + DistanceTolerance)
                 {
                     continue;
                 }
