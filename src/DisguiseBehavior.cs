@@ -914,7 +914,7 @@ namespace MonsterDisguise
             {
                 // This is a squared distance, so bones that drift more than 5 cm from their
                 // captured rest position are snapped back.
-                const float threshold = 0.05f * 0.05f;
+                const float threshold = DistanceTolerance * DistanceTolerance;
                 foreach (KeyValuePair<Transform, Vector3> pair in snap)
                 {
                     if (pair.Key == null)
